@@ -172,7 +172,8 @@ internal static class Mixup
     public static void LateUpdate()
     {
         var me = Player.LocalPlayer;
-        foreach (var pair in pairs)
+        // A copy, because on the host a split sent from here ends the pair and removes it at once.
+        foreach (var pair in pairs.ToArray())
         {
             var torso = GameManager.GetPlayer(pair.Torso);
             var legs = GameManager.GetPlayer(pair.Legs);

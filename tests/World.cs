@@ -58,6 +58,6 @@ internal sealed class World : IDisposable
     {
         Engine.Reset();
         Console.SetOut(console);
-        Assert.DoesNotContain("Exception", Log);
+        Assert.False(Log.Contains("Exception"), Log);
     }
 }
