@@ -11,10 +11,9 @@ public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
 
 public struct RaycastHit
 {
-    public Vector3 point { get; set; }
-    public Vector3 normal { get; set; }
-    public float distance { get; set; }
-    public Collider collider { get; set; }
+    public Vector3 point, normal;
+    public float distance;
+    public Collider collider;
     public Rigidbody rigidbody => collider != null ? collider.GetComponentInParent<Rigidbody>() : null;
 }
 

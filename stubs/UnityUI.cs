@@ -26,20 +26,18 @@ namespace UnityEngine
         public int sortingOrder { get; set; }
     }
 
-    public class Texture2D : Object
+    // Nothing is drawn, so the pixels are not kept.
+    public class Texture2D(int width, int height, TextureFormat format, bool mipChain) : Object
     {
-        private Color32[] pixels;
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain) => pixels = new Color32[width * height];
         public FilterMode filterMode { get; set; }
         public TextureWrapMode wrapMode { get; set; }
-        public void SetPixels32(Color32[] colors) => pixels = colors;
+        public void SetPixels32(Color32[] colors) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
 
     public class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new() { texture = texture };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new();
     }
 }
 
