@@ -67,7 +67,7 @@ public class PluginTests
     }
 
     [Fact]
-    public void An_empty_crawl_file_does_nothing_and_outside_the_hub_files_wait()
+    public void A_crawl_file_steers_for_its_seconds_an_empty_one_does_nothing_and_outside_the_hub_files_wait()
     {
         using var world = new World();
         world.Me.Kill(null, default);
@@ -78,6 +78,12 @@ public class PluginTests
         world.Run(2f);
         Assert.False(File.Exists(crawl));
         Assert.Equal(0f, (torso.position - before).magnitude, 0.01f);
+
+        // "x y seconds lunge": right of the camera for a second, then a lunge.
+        Write("crawl", "1 0 1 1");
+        world.Run(1.6f);
+        Assert.True(torso.position.x - before.x > 0.5f);
+        Assert.False(world.Me.CurrentDeathPart.rigidbody.isKinematic);
 
         LevelData.IsHub = false;
         var bones = Write("bones", "");
