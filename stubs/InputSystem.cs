@@ -16,7 +16,6 @@ public class ButtonControl
     public bool wasPressedThisFrame => isPressed && pressedFrame == Time.frameCount;
 
     public void Press() { isPressed = true; pressedFrame = Time.frameCount + 1; }
-    public void Release() => isPressed = false;
 }
 
 public class KeyControl : ButtonControl { }

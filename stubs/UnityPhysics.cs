@@ -51,14 +51,10 @@ public class Rigidbody : Component
 
 public static class Physics
 {
-    public static Vector3 gravity = new(0f, -9.81f, 0f);
+    private static readonly Vector3 gravity = new(0f, -9.81f, 0f);
     private static readonly HashSet<(int, int)> ignored = [];
 
-    public static void IgnoreLayerCollision(int a, int b, bool ignore = true)
-    {
-        if (ignore) ignored.Add((Math.Min(a, b), Math.Max(a, b)));
-        else ignored.Remove((Math.Min(a, b), Math.Max(a, b)));
-    }
+    public static void IgnoreLayerCollision(int a, int b) => ignored.Add((Math.Min(a, b), Math.Max(a, b)));
 
     public static bool GetIgnoreLayerCollision(int a, int b) => ignored.Contains((Math.Min(a, b), Math.Max(a, b)));
 

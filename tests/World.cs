@@ -58,6 +58,7 @@ internal sealed class World : IDisposable
     {
         Engine.Reset();
         Console.SetOut(console);
+        Directory.Delete(Paths.BepInExRootPath, true);
         Assert.False(Log.Contains("Exception"), Log);
     }
 }
