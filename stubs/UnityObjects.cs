@@ -291,8 +291,8 @@ public class SkinnedMeshRenderer : Renderer
 /// <summary>A perspective camera looking down its transform's forward axis.</summary>
 public class Camera : Behaviour
 {
-    public float fieldOfView { get; set; } = 60f;
-    public float aspect { get; set; } = 16f / 9f;
+    private const float fieldOfView = 60f;
+    private const float aspect = 16f / 9f;
 
     public Vector3 WorldToViewportPoint(Vector3 p)
     {
