@@ -165,10 +165,11 @@ namespace PullYourselfTogether
 
             var next = centre + delta;
 
-            // The floor under the step, or none: dragged off a ledge it tumbles over rather than keeping walking on air.
+            // The floor under the step, or none within step reach: dragged off a ledge, short or
+            // deep, it tumbles over rather than keeping walking on air.
             if (Ground(next, StepUp + body.RestHeight, body.Solid, out var y))
                 next.y = Mathf.MoveTowards(centre.y, y + body.RestHeight, 4f * dt);
-            else if (!Ground(next, StepUp + body.RestHeight + 1.5f, body.Solid, out _))
+            else
             {
                 Release(torso, body, body.Velocity);
                 return;

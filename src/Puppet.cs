@@ -27,7 +27,8 @@ internal sealed class Puppet : MonoBehaviour
     private Vector3 lastCentre;
     private float phase;
     private float speed;
-    private bool showing;
+    // The rig copy is made active, so it starts as shown.
+    private bool showing = true;
 
     public static void Tick()
     {

@@ -58,6 +58,20 @@ public class CrawlTests
     }
 
     [Fact]
+    public void Off_a_ledge_a_metre_high_it_tumbles_down_to_the_floor_below()
+    {
+        using var world = Dead(90f, new Vector3(0f, 1f, 0f));
+        var ledge = new GameObject("Ledge");
+        ledge.transform.position = new Vector3(0f, 0.5f, 0f);
+        ledge.AddComponent<BoxCollider>().size = new Vector3(4f, 1f, 20f);
+        world.Keys.wKey.Press();
+        world.Run(4f);
+        var centre = Centre(world.Me);
+        Assert.True(centre.x > 3f, $"{centre}");
+        Assert.True(centre.y < 0.5f, $"{centre}");
+    }
+
+    [Fact]
     public void Space_lunges_forward_and_up_once_in_its_cooldown()
     {
         using var world = Dead(90f);

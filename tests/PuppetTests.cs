@@ -34,6 +34,23 @@ public class PuppetTests
     }
 
     [Fact]
+    public void A_torso_held_when_it_dies_shows_its_own_meshes_and_hides_the_puppet_until_dropped()
+    {
+        using var world = new World();
+        world.Me.Kill(null, default);
+        var torso = world.Me.CurrentDeathPart;
+        torso.IsHeldByAnyPlayer = true;
+        world.Run(0.04f);
+        Assert.False(Bone("joint_Spine03").gameObject.activeInHierarchy);
+        Assert.True(torso.sections[0].meshes[0].Renderer.enabled);
+
+        torso.IsHeldByAnyPlayer = false;
+        world.Run(0.04f);
+        Assert.True(Bone("joint_Spine03").gameObject.activeInHierarchy);
+        Assert.False(torso.sections[0].meshes[0].Renderer.enabled);
+    }
+
+    [Fact]
     public void Turning_the_plugin_off_takes_every_puppet_away()
     {
         using var world = new World();
