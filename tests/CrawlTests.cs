@@ -9,6 +9,14 @@ public class CrawlTests
 {
     private static Vector3 Centre(Player player) => Parts.Centre(player.CurrentDeathPart);
 
+    /// <summary>A solid box, a wall or a ledge, centred at the point.</summary>
+    private static void Box(Vector3 at, Vector3 size)
+    {
+        var box = new GameObject("Box");
+        box.transform.position = at;
+        box.AddComponent<BoxCollider>().size = size;
+    }
+
     /// <summary>Dead, then turned to the yaw, so the camera (and with it W) faces that way.</summary>
     private static World Dead(float yaw, Vector3 at = default)
     {
@@ -37,9 +45,7 @@ public class CrawlTests
     public void A_wall_stops_the_torso_and_it_slides_along()
     {
         using var world = Dead(45f);
-        var wall = new GameObject("Wall");
-        wall.transform.position = new Vector3(2.5f, 0.5f, 0f);
-        wall.AddComponent<BoxCollider>().size = new Vector3(1f, 1f, 20f);
+        Box(new Vector3(2.5f, 0.5f, 0f), new Vector3(1f, 1f, 20f));
         world.Keys.wKey.Press();
         world.Run(5f);
         var centre = Centre(world.Me);
@@ -61,9 +67,7 @@ public class CrawlTests
     public void Off_a_ledge_a_metre_high_it_tumbles_down_to_the_floor_below()
     {
         using var world = Dead(90f, new Vector3(0f, 1f, 0f));
-        var ledge = new GameObject("Ledge");
-        ledge.transform.position = new Vector3(0f, 0.5f, 0f);
-        ledge.AddComponent<BoxCollider>().size = new Vector3(4f, 1f, 20f);
+        Box(new Vector3(0f, 0.5f, 0f), new Vector3(4f, 1f, 20f));
         world.Keys.wKey.Press();
         world.Run(4f);
         var centre = Centre(world.Me);
@@ -121,9 +125,7 @@ public class CrawlTests
         Assert.Equal(2.8f, (look.position - pivot).magnitude, 0.01f);
         Assert.True(look.position.z < pivot.z && look.position.y > pivot.y);
 
-        var wall = new GameObject("Wall");
-        wall.transform.position = new Vector3(0f, 1f, -2f);
-        wall.AddComponent<BoxCollider>().size = new Vector3(4f, 2f, 0.5f);
+        Box(new Vector3(0f, 1f, -2f), new Vector3(4f, 2f, 0.5f));
         world.Run(0.04f);
         Assert.True((look.position - pivot).magnitude < 2f);
 
