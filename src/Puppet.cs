@@ -179,7 +179,7 @@ internal sealed class Puppet : MonoBehaviour
             heading = Vector3.Slerp(heading, Crawl.Facing, 1f - Mathf.Exp(-4f * dt));
 
         // Held or active: the torso's own meshes are shown instead.
-        bool show = !((HoldableObject)torso).IsHeldByAnyPlayer && !((HoldableObject)torso).Active;
+        bool show = !torso.IsHeldByAnyPlayer && !torso.Active;
         if (show != showing) { showing = show; root.gameObject.SetActive(show); }
 
         // Runs every frame, not only on a change, so torso meshes the game turns back on are
