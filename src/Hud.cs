@@ -147,20 +147,19 @@ internal static class Hud
 
         // The death screen's text is borrowed only for its font and material, so the labels match
         // the game's look.
-        var font = look.killedByText;
+        var style = look.killedByText;
 
         marker = Rect("Legs", canvas.transform, new Vector2(160f, 160f));
 
-        var iconRect = new GameObject("Icon", typeof(RectTransform)).AddComponent<Image>();
-        iconRect.transform.SetParent(marker, false);
-        iconRect.sprite = Global.Instance.PlayerDeathIcons[1];
-        iconRect.preserveAspect = true;
-        iconRect.raycastTarget = false;
-        ((RectTransform)iconRect.transform).sizeDelta = new Vector2(72f, 72f);
-        ((RectTransform)iconRect.transform).anchoredPosition = new Vector2(0f, 18f);
-        icon = iconRect;
+        icon = new GameObject("Icon", typeof(RectTransform)).AddComponent<Image>();
+        icon.transform.SetParent(marker, false);
+        icon.sprite = Global.Instance.PlayerDeathIcons[1];
+        icon.preserveAspect = true;
+        icon.raycastTarget = false;
+        ((RectTransform)icon.transform).sizeDelta = new Vector2(72f, 72f);
+        ((RectTransform)icon.transform).anchoredPosition = new Vector2(0f, 18f);
 
-        label = Text("Label", marker, font, 26f);
+        label = Text("Label", marker, style, 26f);
         ((RectTransform)label.transform).anchoredPosition = new Vector2(0f, -48f);
 
         // The arrow inside the marker, so it never fights the name over the same space
@@ -169,7 +168,7 @@ internal static class Hud
         img.sprite = Triangle();
         img.raycastTarget = false;
 
-        hint = Text("Hint", canvas.transform, font, 24f);
+        hint = Text("Hint", canvas.transform, style, 24f);
         var hr = (RectTransform)hint.transform;
         hr.anchorMin = hr.anchorMax = new Vector2(0.5f, 0f);
         hr.sizeDelta = new Vector2(1600f, 40f);
