@@ -81,7 +81,7 @@ public class Plugin : BaseUnityPlugin
 
         harmony = new Harmony(Guid);
         harmony.PatchAll(typeof(Plugin).Assembly);
-        Log.LogInfo($"Zorvex's Pull Yourself Together {Version} loaded");
+        Log.LogInfo($"{Title} {Version} loaded");
     }
 
     private void OnDestroy()
