@@ -95,7 +95,7 @@ namespace PullYourselfTogether
             {
                 var stale = new List<DeadPlayerPart>();
                 foreach (var kv in bodies) if (kv.Key == null || !kv.Key.IsSpawned) stale.Add(kv.Key);
-                foreach (var kv in stale) bodies.Remove(kv);
+                foreach (var torso in stale) bodies.Remove(torso);
             }
         }
 
