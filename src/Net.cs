@@ -142,15 +142,15 @@ internal static class Net
 
     private static void OnHello(ulong sender, FastBufferReader r)
     {
-        r.ReadValueSafe(out int wire);
+        r.ReadValueSafe(out int protocol);
 
         if (IsHost)
         {
             // A player with another number is logged but kept out of Modded, so the host starts no
             // mix-ups with them.
-            if (wire == Plugin.Protocol) Modded.Add(sender);
+            if (protocol == Plugin.Protocol) Modded.Add(sender);
             Plugin.Log.LogInfo($"Pull Yourself Together: player {sender} has it too" +
-                               (wire == Plugin.Protocol ? "" : " (another version: no mix-ups with them)"));
+                               (protocol == Plugin.Protocol ? "" : " (another version: no mix-ups with them)"));
 
             // Answer them, so they know us too.
             Send(Hello, sender, w => w.WriteValueSafe(Plugin.Protocol));
@@ -158,7 +158,7 @@ internal static class Net
         else
         {
             // A reply with another number sets HostHasMod back to false.
-            HostHasMod = wire == Plugin.Protocol;
+            HostHasMod = protocol == Plugin.Protocol;
             Plugin.Log.LogInfo("Pull Yourself Together: the host has it" +
                                (HostHasMod ? "" : " (another version: flopping only)"));
         }
